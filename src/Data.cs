@@ -88,6 +88,14 @@ namespace torbedex
         [DisplayName("f_PID6")] public double PID6 { get; set; }
         [DisplayName("OperatingTimeDelta")] public double OperatingTimeDelta { get; set; }
         [DisplayName("OperatingTimeTotal")] public double OperatingTimeTotal { get; set; }
+        /// <summary>
+        /// A measurement that carries a Sensor_ID is one point of series id, titled Sensor_ID:
+        /// Value at DateTime. MainWindowModel charts it instead of the EN50544 properties.
+        /// </summary>
+        public int id { get; set; }
+        public string Sensor_ID { get; set; }
+        public DateTime DateTime { get; set; }
+        public double Value { get; set; }
 
     }
 
@@ -111,6 +119,10 @@ namespace torbedex.ViewModels
         public PlotModel PlotModel { get; private set; }
 
         public event PropertyChangedEventHandler PropertyChanged;
+        /// <summary>
+        /// The series of the measurements that carry a Sensor_ID, by their id.
+        /// </summary>
+        private readonly Dictionary<int, LineSeries> seriesById = new Dictionary<int, LineSeries>();
 
         /// <summary>
         /// value must not be null. Each entry adds one point to every series, in list order. An
@@ -156,6 +168,16 @@ namespace torbedex.ViewModels
 
             // The date axis is added first, so it sits at Axes[0], ahead of the 19 value axes.
             this.PlotModel.Axes.Add(dateAxis);
+            // Measurements that carry a Sensor_ID get one series per id on one value axis. The
+            // EN50544 series below are built from the others, and skipped when there are none.
+            if (value.Exists(v => v.Sensor_ID != null))
+            {
+                this.PlotModel.Axes.Add(new LinearAxis { Position = AxisPosition.Left });
+                UpdateModel(value.FindAll(v => v.Sensor_ID != null));
+                value = value.FindAll(v => v.Sensor_ID == null);
+                if (value.Count == 0)
+                    return;
+            }
             // Only cases 0 to 18 add anything, and i from 19 to 27 falls to default. The result is
             // 19 series and 19 linear axes, both in case order.
             for (i = 0; i < 28; i++)
@@ -680,6 +702,24 @@ namespace torbedex.ViewModels
 
 
 
+        }
+
+        /// <summary>
+        /// Appends each measurement to the series of its id, and adds a series titled by its
+        /// Sensor_ID for an id not seen before.
+        /// </summary>
+        public void UpdateModel(List<Measurement> value)
+        {
+            foreach (Measurement v in value)
+            {
+                if (!seriesById.TryGetValue(v.id, out LineSeries series))
+                {
+                    series = new LineSeries { Title = v.Sensor_ID };
+                    seriesById.Add(v.id, series);
+                    PlotModel.Series.Add(series);
+                }
+                series.Points.Add(new DataPoint(DateTimeAxis.ToDouble(v.DateTime), v.Value));
+            }
         }
 
     }

@@ -51,7 +51,7 @@ namespace torbedex
 
             model.Background = OxyColors.White;
             model.TextColor = OxyColor.FromRgb(72, 91, 112);
-            model.PlotAreaBorderThickness = 0;
+            model.PlotAreaBorderThickness = new OxyThickness(0);
             ConfigureCompactLegend(model);
 
             foreach (var axis in model.Axes)
