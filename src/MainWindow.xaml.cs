@@ -1777,7 +1777,7 @@ namespace torbedex
             }));
             strb.Clear();
             logged_values.Clear();
-           string request_link = "https://welvilia.com.tr/api/RowDaloc?";
+           string request_link = System.Configuration.ConfigurationManager.AppSettings["CloudUrl"];
             DateTime d_1 , d_2 ;
             d_1 = default(DateTime);
             d_2 = default(DateTime);
