@@ -253,8 +253,8 @@ namespace torbedex
                         // Only the first matching device is used.
                         var portName = ListOfUSBDeviceProperties[0].COMPort;
                         // When no COM port name is reported, a port already stored in gl_var.port
-                        // is reused. The picker is opened with Show, which does not wait, so this
-                        // pass continues with whatever gl_var.port holds right after it opens.
+                        // is reused. Otherwise the picker is opened with ShowDialog, which waits,
+                        // so this pass goes on with the port the user picks.
                         if (string.IsNullOrEmpty(portName))
                         {
                             Application.Current.Dispatcher.Invoke(() =>
@@ -262,7 +262,7 @@ namespace torbedex
                                 if (gl_var.port.Length < 1)
                                 {
                                     port_picker win = new port_picker();
-                                    win.Show();
+                                    win.ShowDialog();
                                 }
                             });
                         }

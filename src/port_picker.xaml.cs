@@ -12,7 +12,7 @@ namespace torbedex
     /// </summary>
     public static class gl_var
     {
-        public static string port;
+        public static string port = "";
         public static string StringStorage;
         public static string cloud_user = "";
         public static string cloud_password = "";
