@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 
 namespace torbedex.Protocol
 {
@@ -45,28 +46,23 @@ namespace torbedex.Protocol
 
             RealtimeValuesPacket packet = new RealtimeValuesPacket();
             packet.Parameters = new List<RealtimeParameterSample>(count);
-            for (int position = 2; position < payload.Length; position += SampleSize)
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(payload, 2, payload.Length - 2)))
             {
-                packet.Parameters.Add(new RealtimeParameterSample
+                for (int i = 0; i < count; i++)
                 {
-                    Number = payload[position],
-                    Valid = (payload[position + 1] & 0x01) != 0,
-                    SignalValid = (payload[position + 1] & 0x02) != 0,
-                    SignalValue = ReadSingle(payload, position + 2),
-                    ParameterValue = ReadSingle(payload, position + 6)
-                });
+                    byte number = reader.ReadByte();
+                    byte flags = reader.ReadByte();
+                    packet.Parameters.Add(new RealtimeParameterSample
+                    {
+                        Number = number,
+                        Valid = (flags & 0x01) != 0,
+                        SignalValid = (flags & 0x02) != 0,
+                        SignalValue = reader.ReadSingle(),
+                        ParameterValue = reader.ReadSingle()
+                    });
+                }
             }
             return packet;
-        }
-
-        private static float ReadSingle(byte[] data, int position)
-        {
-            byte[] bytes = new byte[] { data[position], data[position + 1], data[position + 2], data[position + 3] };
-            if (!BitConverter.IsLittleEndian)
-            {
-                Array.Reverse(bytes);
-            }
-            return BitConverter.ToSingle(bytes, 0);
         }
     }
 }

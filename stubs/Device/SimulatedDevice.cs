@@ -153,12 +153,7 @@ namespace torbedex.Stubs.Device
                             writer.Write(name);
                         });
                     case ProtocolCommand.GetCommonSettings:
-                        DateTime now = Now;
-                        Settings.DateTime = new DeviceDateTime
-                        {
-                            Year = (ushort)now.Year, Month = (byte)now.Month, Day = (byte)now.Day,
-                            Hour = (byte)now.Hour, Minute = (byte)now.Minute, Second = (byte)now.Second
-                        };
+                        Settings.DateTime = DeviceTimeCodec.Decode(DeviceTimeCodec.Encode(Now));
                         return Success(writer => writer.Write(DeviceSettingsCodec.Encode(Settings)));
                     case ProtocolCommand.SetCommonSettings:
                         return SetCommonSettings(DeviceSettingsCodec.Decode(payload));
