@@ -73,7 +73,6 @@ namespace torbedex.Protocol
     [Flags]
     public enum DeviceCapabilities : uint
     {
-        None = 0,
         Wifi = 1,
         IotSettings = 2
     }
