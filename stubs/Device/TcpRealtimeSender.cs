@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
+using torbedex.Protocol;
 
 namespace torbedex.Stubs.Device
 {
@@ -71,10 +72,15 @@ namespace torbedex.Stubs.Device
                         type = "realtime",
                         device_id = device.Iot.DeviceId,
                         timestamp = (long)(device.Now - Epoch).TotalSeconds,
-                        parameters = device.Settings.Parameters.Select(p => new
+                        parameters = device.Settings.Parameters.Select(p =>
                         {
-                            stream_id = p.CloudStreamId, name = p.Name, value = SimulatedDevice.ValueAt(p, step), unit = p.Unit,
-                            alarm = p.AlarmEnabled, normal_min = p.NormalMin, normal_max = p.NormalMax
+                            float value = SimulatedDevice.ValueAt(p, step);
+                            return new
+                            {
+                                stream_id = p.CloudStreamId, name = p.Name, value, unit = p.Unit,
+                                alarm = SimulatedDevice.StatusOf(p, value) != DeviceLogStatus.Normal,
+                                normal_min = p.NormalMin, normal_max = p.NormalMax
+                            };
                         })
                     };
                     byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(message) + "\n");
