@@ -10,7 +10,9 @@ namespace OxyPlot.Wpf
     {
         public static void Export(IPlotModel model, Stream stream, int width, int height, OxyColor background, double resolution = 96)
         {
-            SvgDocument document = SvgDocument.FromSvg<SvgDocument>(SvgExporter.ExportToString(model, width, height, false));
+            // The Svg renderer ignores dominant-baseline, so SvgExporter shifts the text itself.
+            string svg = SvgExporter.ExportToString(model, width, height, false, null, true);
+            SvgDocument document = SvgDocument.FromSvg<SvgDocument>(svg);
             float scale = (float)(resolution / 96);
             using (var bitmap = new Bitmap((int)(width * scale), (int)(height * scale)))
             {
