@@ -193,15 +193,15 @@ namespace torbedex.ViewModels
                             PlotModel.Series.Add(PID1_LineSeries);
 
                             // Series.Add runs just before this, so Count is at least 1 and the
-                            // titled, keyed axis is always the one added. Its position is the enum
-                            // value i + 1, so case 0 gets Left. Axis keys are display names, so
+                            // titled, keyed axis is always the one added. Value axes alternate
+                            // Left and Right by i, so case 0 gets Left. Axis keys are display names, so
                             // two charted properties with the same display name would give two
                             // axes one key.
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -210,7 +210,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -228,7 +228,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -237,13 +237,13 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
                         }
                     // PM2_5 is titled "PM2.5" from its display name. It is the third series, with
-                    // axis position value 3.
+                    // its axis on the Left.
                     case 2:
                         {
                             displayName = PM2_5.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
@@ -255,7 +255,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -264,7 +264,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -282,7 +282,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -291,12 +291,12 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
                         }
-                    // PM10 is the fifth series, with palette slot 4 and axis position value 5.
+                    // PM10 is the fifth series, with palette slot 4 and its axis on the Left.
                     case 4:
                         {
                             displayName = PM10.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
@@ -308,7 +308,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -317,7 +317,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -335,7 +335,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -344,7 +344,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -362,7 +362,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -371,7 +371,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -388,7 +388,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -397,7 +397,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -415,7 +415,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -424,7 +424,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -441,7 +441,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -450,7 +450,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -468,7 +468,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -477,7 +477,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -495,7 +495,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -504,7 +504,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -522,7 +522,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -531,7 +531,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -548,7 +548,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -557,7 +557,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -575,7 +575,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -584,7 +584,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -602,7 +602,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -611,7 +611,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -628,7 +628,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -637,7 +637,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -655,7 +655,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -664,7 +664,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;
@@ -682,7 +682,7 @@ namespace torbedex.ViewModels
                             {
                                 MajorGridlineStyle = LineStyle.Solid,
                                 MinorGridlineStyle = LineStyle.Solid,
-                                Position = (AxisPosition)i + 1,
+                                Position = (AxisPosition)(i % 2 + 1),
                                 Title = displayName,
                                 Key = displayName
 
@@ -691,7 +691,7 @@ namespace torbedex.ViewModels
                                 MajorGridlineStyle = LineStyle.None,
                                 MinorGridlineStyle = LineStyle.None,
                                 TickStyle = OxyPlot.Axes.TickStyle.Inside,
-                                Position = (AxisPosition)i + 1
+                                Position = (AxisPosition)(i % 2 + 1)
                             }
                             );
                             break;

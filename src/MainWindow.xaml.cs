@@ -445,9 +445,10 @@ namespace torbedex
 
         /// <summary>
         /// Turns one realtime JSON message into grid rows. Items are skipped when they are not
-        /// objects, have no numeric "value" (a number sent as a JSON string is skipped too), or
-        /// hold NaN or infinity. In multi-device mode a message without a device id is ignored
-        /// completely, because rows are keyed by that id.
+        /// objects, have no numeric "value" (a number sent as a JSON string is skipped too), hold
+        /// NaN or infinity, or hold a stream_id, alarm or limit that does not convert. In
+        /// multi-device mode a message without a device id is ignored completely, because rows
+        /// are keyed by that id.
         /// </summary>
         void DisplayTcpRealtime(JObject message, DateTime timestamp, string remoteIp = "", bool multiDeviceServer = false)
         {
@@ -463,16 +464,26 @@ namespace torbedex
                 if (double.IsNaN(value) || double.IsInfinity(value)) continue;
                 // A missing or null stream_id falls back to the 1-based position in the array, so
                 // the third item without an id becomes stream 3.
-                int number = item["stream_id"]?.Value<int?>() ?? i + 1;
+                int number;
+                bool alarm;
+                double? min, max;
+                try
+                {
+                    number = item["stream_id"]?.Value<int?>() ?? i + 1;
+                    alarm = item["alarm"]?.Value<bool?>() ?? false;
+                    min = item["normal_min"]?.Value<double?>();
+                    max = item["normal_max"]?.Value<double?>();
+                }
+                catch (Exception ex) when (ex is FormatException || ex is InvalidCastException || ex is OverflowException)
+                {
+                    continue;
+                }
                 string name = ((string)item["name"] ?? "").Trim();
                 // The row name falls back from "name" to "id" and then to "Stream n", so a row is
                 // never shown without a label.
                 if (name.Length == 0) name = ((string)item["id"] ?? "").Trim();
                 if (name.Length == 0) name = "Stream " + number;
                 string unit = (string)item["unit"] ?? "";
-                bool alarm = item["alarm"]?.Value<bool?>() ?? false;
-                double? min = item["normal_min"]?.Value<double?>();
-                double? max = item["normal_max"]?.Value<double?>();
                 // "Alarm" is shown whenever the alarm flag is set, and is refined only when a
                 // limit is present and exceeded. With alarm set and normal_min 10, a value of 8
                 // shows Under_Range. With alarm set, limits 10 to 50 and a value of 30, it shows
@@ -1833,7 +1844,7 @@ namespace torbedex
             var client = new HttpClient(handler) {DefaultRequestHeaders = {Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray_1))}
             };
             Task<HttpResponseMessage> response = client.GetAsync(request_link + rest);
-            response.Wait();
+            await response;
             // Any failed status clears the stored user name, so the next download attempt fails
             // the length check and opens the login window again.
             if (response.Result.StatusCode == System.Net.HttpStatusCode.Unauthorized)
@@ -2104,7 +2115,7 @@ namespace torbedex
 
                                 // A record whose timestamp is already in the table is skipped as a
                                 // whole, so the first copy of a timestamp wins.
-                                table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString() + "#";
+                                table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + "#";
                                 if (table1.DefaultView.Count == 0)
                                 {
                                     for (int k = 0; k < split2.Length - 1; k++)
@@ -2391,7 +2402,7 @@ namespace torbedex
                                     sdate339 = s_date_2.ToString("yy'/'MM'/'dd");
                                     stime338 = "00:00:00";
                                 }
-                                  table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString() + "#";
+                                  table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + "#";
                                 if (table1.DefaultView.Count == 0)
                                 {
                                     for (int k = 0; k < split2.Length - 1; k++)
@@ -2450,6 +2461,7 @@ namespace torbedex
 
                         try
                         {
+                            table1.DefaultView.RowFilter = "";
                             table1.DefaultView.Sort = "Date ASC";
                             for (int i = 0; i < table1.Rows.Count; i++)
                             {
@@ -2635,7 +2647,10 @@ namespace torbedex
         {
             try
             {
-                if (logger_par.sensor_dis == null)
+                // Names taken from the rows are kept for this chart only, so a later download
+                // with other probe names is charted by its own names.
+                string[] probe_names = logger_par.sensor_dis;
+                if (probe_names == null)
                 {
                     var probe_groups = logged_values
                         .GroupBy(m => m.Probe)
@@ -2646,22 +2661,22 @@ namespace torbedex
                     // one slot longer than needed. The loop below stops one short of the array
                     // length, so with 3 probes the array has length 4 and indices 0 to 2 are
                     // charted.
-                    logger_par.sensor_dis = new string[probe_count + 1];
+                    probe_names = new string[probe_count + 1];
                     for (int k = 0; k < probe_count; k++)
                     {
-                        logger_par.sensor_dis[k] = probe_groups[k].Key.ToString();
+                        probe_names[k] = probe_groups[k].Key.ToString();
                     }
                 }
 
                 List<Measurement> chart_points = new List<Measurement>();
-                for (int i = 0; i < logger_par.sensor_dis.Length - 1; i++)
+                for (int i = 0; i < probe_names.Length - 1; i++)
                 {
                     if (!mixed)
                     {
                         chart_points = new List<Measurement>();
                     }
 
-                    List<Fill_Logg_Grid> probe_rows = logged_values.FindAll(el => el.Probe == logger_par.sensor_dis[i]);
+                    List<Fill_Logg_Grid> probe_rows = logged_values.FindAll(el => el.Probe == probe_names[i]);
                     foreach (Fill_Logg_Grid row in probe_rows)
                     {
                         try
@@ -3202,7 +3217,7 @@ namespace torbedex
         /// <summary>
         /// Toggles real-time reading. USB uses the realtime controller. Wi-Fi starts the listener
         /// (server) or the reconnecting client thread, or stops either by clearing the flags the
-        /// threads poll.
+        /// threads poll and closing the listener.
         /// </summary>
         private async void view_real(object sender, RoutedEventArgs e)
         {
@@ -3233,6 +3248,9 @@ namespace torbedex
                 {
                     if (!realtimeController.IsRunning)
                     {
+                        // A TCP session may have bound the grid to its own rows.
+                        SetRealtimeGridMode(false);
+                        real_value_table.ItemsSource = realtimeController.Rows;
                         realtimeController.Configure(currentDeviceSettings);
                         await realtimeController.StartAsync();
 
@@ -3269,13 +3287,15 @@ namespace torbedex
 
 
 
-            // Stop only clears flags. The threads notice them on their next check, and queued UI
-            // updates test start_data before showing anything.
+            // Stop clears flags and closes the listener, which wakes its waiting thread. The threads
+            // notice the flags on their next check, and queued UI updates test start_data before
+            // showing anything.
             if (start_data)
             {
                 start_data = false;
                 btn_real_value.Content = "Start";
                 server_started = false;
+                AsynchronousSocketListener.stoplistening();
             }
             else
             {
@@ -3704,7 +3724,7 @@ namespace torbedex
         }
         private void NumberValidationTextBox(object sender, TextCompositionEventArgs e)
         {
-            Regex regex = new Regex("[^0-9]+.");
+            Regex regex = new Regex("[^0-9.]+");
             e.Handled = regex.IsMatch(e.Text);
         }
 

@@ -32,6 +32,10 @@ namespace torbedex
         private const int MaximumCalibrationPoints = 20;
         private readonly CalibrationClient _calibrationClient;
         private readonly List<DeviceParameterSettings> _parameters;
+        /// <summary>
+        /// Whether the grid was editable before the running call, so SetBusy(false) restores it.
+        /// </summary>
+        private bool _gridEditable;
         public Calibration(MainWindow owner, CalibrationClient calibrationClient, DeviceSettings settings)
         {
             if (owner == null)
@@ -206,6 +210,7 @@ namespace torbedex
                 await _calibrationClient.DeleteAsync(selectedParameter.Number);
                 truth_table.Clear();
                 TruthTable.IsEnabled = false;
+                _gridEditable = false;
                 TruthTable.CanUserAddRows = false;
                 MessageBox.Show("Calibration data deleted.", "Calibration",
                     MessageBoxButton.OK, MessageBoxImage.Information);
@@ -238,9 +243,12 @@ namespace torbedex
             new_clb_bt.IsEnabled = !busy;
             fr_b.IsEnabled = !busy;
             del_clb.IsEnabled = !busy;
-            // After a call, the grid's enabled state depends only on whether a parameter is
-            // selected.
-            TruthTable.IsEnabled = !busy && GetSelectedParameter() != null;
+            // After a call, the grid is editable again only if it was before the call and the
+            // call did not end editing, and it gets its new-row placeholder back.
+            if (busy)
+                _gridEditable = TruthTable.IsEnabled;
+            TruthTable.IsEnabled = !busy && _gridEditable && GetSelectedParameter() != null;
+            TruthTable.CanUserAddRows = TruthTable.IsEnabled && truth_table.Count < MaximumCalibrationPoints;
         }
 
         private void TruthTable_PreviewKeyDown(object sender, KeyEventArgs e)

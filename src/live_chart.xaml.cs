@@ -99,10 +99,12 @@ namespace torbedex
                 catch (Exception ex)
                 {
                     txt_status.Text = "Chart update error: " + ex.Message;
+                    return;
                 }
             }
 
-            // Runs on every unpaused tick once the model exists, even when no new samples arrived.
+            // Runs on every unpaused tick once the model exists, even when no new samples arrived,
+            // but not on a tick whose update failed, so its error text stays until the next one.
             SynchronizeParameterSelectors();
             Plot2.RefreshPlot(true);
         }
