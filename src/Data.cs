@@ -186,11 +186,10 @@ namespace torbedex.ViewModels
                 {
                     case 0:
                         {
-                            // Window1's palette replaces these colours. The local names are only
-                            // labels; each series reads the property named in its lambda.
-                            LineSeries PID1_LineSeries = new LineSeries { Color = OxyColors.Blue, Title = displayName };
-                            value.ForEach(v => PID1_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.TVOC)));
-                            PlotModel.Series.Add(PID1_LineSeries);
+                            // Window1's palette replaces these colours.
+                            LineSeries TVOC_LineSeries = new LineSeries { Color = OxyColors.Blue, Title = displayName };
+                            value.ForEach(v => TVOC_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.TVOC)));
+                            PlotModel.Series.Add(TVOC_LineSeries);
 
                             // Series.Add runs just before this, so Count is at least 1 and the
                             // titled, keyed axis is always the one added. Value axes alternate
@@ -220,9 +219,9 @@ namespace torbedex.ViewModels
                     case 1:
                         {
                             displayName = CO2.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries PID2_LineSeries = new LineSeries { Color = OxyColors.DarkMagenta, Title = displayName };
-                            value.ForEach(v => PID2_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.CO2)));
-                            PlotModel.Series.Add(PID2_LineSeries);
+                            LineSeries CO2_LineSeries = new LineSeries { Color = OxyColors.DarkMagenta, Title = displayName };
+                            value.ForEach(v => CO2_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.CO2)));
+                            PlotModel.Series.Add(CO2_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -247,9 +246,9 @@ namespace torbedex.ViewModels
                     case 2:
                         {
                             displayName = PM2_5.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries PID3_LineSeries = new LineSeries { Color = OxyColors.DarkGreen, Title = displayName };
-                            value.ForEach(v => PID3_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.PM2_5)));
-                            PlotModel.Series.Add(PID3_LineSeries);
+                            LineSeries PM2_5_LineSeries = new LineSeries { Color = OxyColors.DarkGreen, Title = displayName };
+                            value.ForEach(v => PM2_5_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.PM2_5)));
+                            PlotModel.Series.Add(PM2_5_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -274,9 +273,9 @@ namespace torbedex.ViewModels
                     case 3:
                         {
                             displayName = CO.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries PID4_LineSeries = new LineSeries { Color = OxyColors.DeepPink, Title = displayName };
-                            value.ForEach(v => PID4_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.CO)));
-                            PlotModel.Series.Add(PID4_LineSeries);
+                            LineSeries CO_LineSeries = new LineSeries { Color = OxyColors.DeepPink, Title = displayName };
+                            value.ForEach(v => CO_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.CO)));
+                            PlotModel.Series.Add(CO_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -300,9 +299,9 @@ namespace torbedex.ViewModels
                     case 4:
                         {
                             displayName = PM10.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries PID5_LineSeries = new LineSeries { Color = OxyColors.DodgerBlue, Title = displayName };
-                            value.ForEach(v => PID5_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.PM10)));
-                            PlotModel.Series.Add(PID5_LineSeries);
+                            LineSeries PM10_LineSeries = new LineSeries { Color = OxyColors.DodgerBlue, Title = displayName };
+                            value.ForEach(v => PM10_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.PM10)));
+                            PlotModel.Series.Add(PM10_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -327,9 +326,9 @@ namespace torbedex.ViewModels
                     case 5:
                         {
                             displayName = Temperature.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries PID6_LineSeries = new LineSeries { Color = OxyColors.Violet, Title = displayName };
-                            value.ForEach(v => PID6_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.Temperature)));
-                            PlotModel.Series.Add(PID6_LineSeries);
+                            LineSeries Temperature_LineSeries = new LineSeries { Color = OxyColors.Violet, Title = displayName };
+                            value.ForEach(v => Temperature_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.Temperature)));
+                            PlotModel.Series.Add(Temperature_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -354,9 +353,9 @@ namespace torbedex.ViewModels
                     case 6:
                         {
                             displayName = Humidity.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries PID7_LineSeries = new LineSeries { Color = OxyColors.DarkSlateBlue, Title = displayName };
-                            value.ForEach(v => PID7_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.Humidity)));
-                            PlotModel.Series.Add(PID7_LineSeries);
+                            LineSeries Humidity_LineSeries = new LineSeries { Color = OxyColors.DarkSlateBlue, Title = displayName };
+                            value.ForEach(v => Humidity_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.Humidity)));
+                            PlotModel.Series.Add(Humidity_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -381,7 +380,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = HCHO.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries HCHO_LineSeries = new LineSeries { Color = OxyColors.DeepPink, Title = displayName };
-                            value.ForEach(v => HCHO_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.HCHO)));
+                            value.ForEach(v => HCHO_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.HCHO)));
                             PlotModel.Series.Add(HCHO_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -408,7 +407,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = Methane.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries Methane_LineSeries = new LineSeries { Color = OxyColors.DarkTurquoise, Title = displayName };
-                            value.ForEach(v => Methane_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.Methane)));
+                            value.ForEach(v => Methane_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.Methane)));
                             PlotModel.Series.Add(Methane_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -434,7 +433,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = SO2.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries SO2_LineSeries = new LineSeries { Color = OxyColors.DimGray, Title = displayName };
-                            value.ForEach(v => SO2_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.SO2)));
+                            value.ForEach(v => SO2_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.SO2)));
                             PlotModel.Series.Add(SO2_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -460,9 +459,9 @@ namespace torbedex.ViewModels
                     case 10:
                         {
                             displayName = Ozone.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
-                            LineSeries Long_Ozone_LineSeries = new LineSeries { Color = OxyColors.DodgerBlue, Title = displayName };
-                            value.ForEach(v => Long_Ozone_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.Ozone)));
-                            PlotModel.Series.Add(Long_Ozone_LineSeries);
+                            LineSeries Ozone_LineSeries = new LineSeries { Color = OxyColors.DodgerBlue, Title = displayName };
+                            value.ForEach(v => Ozone_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.Ozone)));
+                            PlotModel.Series.Add(Ozone_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
                             {
@@ -488,7 +487,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NO2.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NO2_LineSeries = new LineSeries { Color = OxyColors.DarkGreen, Title = displayName };
-                            value.ForEach(v => NO2_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NO2)));
+                            value.ForEach(v => NO2_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NO2)));
                             PlotModel.Series.Add(NO2_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -515,7 +514,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NC3.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NC3_LineSeries = new LineSeries { Color = OxyColors.DarkOrchid, Title = displayName };
-                            value.ForEach(v => NC3_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NC3)));
+                            value.ForEach(v => NC3_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NC3)));
                             PlotModel.Series.Add(NC3_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -541,7 +540,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NC5.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NC5_LineSeries = new LineSeries { Color = OxyColors.DarkViolet, Title = displayName };
-                            value.ForEach(v => NC5_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NC5)));
+                            value.ForEach(v => NC5_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NC5)));
                             PlotModel.Series.Add(NC5_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -568,7 +567,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NC1_0.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NC1_0_LineSeries = new LineSeries { Color = OxyColors.DarkSlateGray, Title = displayName };
-                            value.ForEach(v => NC1_0_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NC1_0)));
+                            value.ForEach(v => NC1_0_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NC1_0)));
                             PlotModel.Series.Add(NC1_0_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -595,7 +594,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NC2_5.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NC2_5_LineSeries = new LineSeries { Color = OxyColors.Sienna, Title = displayName };
-                            value.ForEach(v => NC2_5_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NC2_5)));
+                            value.ForEach(v => NC2_5_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NC2_5)));
                             PlotModel.Series.Add(NC2_5_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -621,7 +620,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NC10.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NC10_LineSeries = new LineSeries { Color = OxyColors.SlateGray, Title = displayName };
-                            value.ForEach(v => NC10_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NC10)));
+                            value.ForEach(v => NC10_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NC10)));
                             PlotModel.Series.Add(NC10_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -648,7 +647,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = NC4.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries NC4_LineSeries = new LineSeries { Color = OxyColors.DodgerBlue, Title = displayName };
-                            value.ForEach(v => NC4_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.NC4)));
+                            value.ForEach(v => NC4_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.NC4)));
                             PlotModel.Series.Add(NC4_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()
@@ -675,7 +674,7 @@ namespace torbedex.ViewModels
                         {
                             displayName = PM1_0.GetCustomAttribute<DisplayNameAttribute>().DisplayName;
                             LineSeries PM1_0_LineSeries = new LineSeries { Color = OxyColors.OrangeRed, Title = displayName };
-                            value.ForEach(v => PM1_0_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), (double)v.PM1_0)));
+                            value.ForEach(v => PM1_0_LineSeries.Points.Add(new DataPoint(OxyPlot.Axes.DateTimeAxis.ToDouble(v.Time), v.PM1_0)));
                             PlotModel.Series.Add(PM1_0_LineSeries);
 
                             this.PlotModel.Axes.Add(this.PlotModel.Series.Count != 0 ? new OxyPlot.Axes.LinearAxis()

@@ -56,8 +56,8 @@ namespace torbedex
                 .OrderBy(p => p.Number)
                 .ToList();
 
-            cb_time_unit.ItemsSource = _parameters;
-            cb_time_unit.DisplayMemberPath = "Name";
+            cb_parameter.ItemsSource = _parameters;
+            cb_parameter.DisplayMemberPath = "Name";
 
             TruthTable.ItemsSource = truth_table;
             // The grid stays read-only until New Calibration runs with a parameter selected.
@@ -90,7 +90,7 @@ namespace torbedex
         /// Handler for the Upload button. It is async void, and UploadCalibrationAsync catches the
         /// exceptions from the upload call itself.
         /// </summary>
-        private async void fomrat(object sender, RoutedEventArgs e)
+        private async void upload_calib(object sender, RoutedEventArgs e)
         {
             await UploadCalibrationAsync();
         }
@@ -227,7 +227,7 @@ namespace torbedex
 
         private DeviceParameterSettings GetSelectedParameter()
         {
-            return cb_time_unit.SelectedItem as DeviceParameterSettings;
+            return cb_parameter.SelectedItem as DeviceParameterSettings;
         }
 
         private void TruthTable_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
@@ -239,9 +239,9 @@ namespace torbedex
 
         private void SetBusy(bool busy)
         {
-            cb_time_unit.IsEnabled = !busy;
+            cb_parameter.IsEnabled = !busy;
             new_clb_bt.IsEnabled = !busy;
-            fr_b.IsEnabled = !busy;
+            upload_clb.IsEnabled = !busy;
             del_clb.IsEnabled = !busy;
             // After a call, the grid is editable again only if it was before the call and the
             // call did not end editing, and it gets its new-row placeholder back.
