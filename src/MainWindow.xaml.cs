@@ -582,7 +582,7 @@ namespace torbedex
             Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
             delegate ()
             {
-                bool mformat_ok = false;
+                bool found = false;
                 foreach (var v in sensor_values)
                 {
                     if (v.Device__ID == id & v.discription==disc)
@@ -597,13 +597,13 @@ namespace torbedex
                         sensor_values[findex].discription = disc;
                         sensor_values[findex].Values = value;
 
-                        mformat_ok = true;
+                        found = true;
                         break;
 
                     }
                 }
 
-                if(!mformat_ok)
+                if(!found)
                 {
                     sensor_values.Add(new Fill_Value_Grid() { discription = disc, Values = value, Device__Status = status, RX__date = date, RX__time = time, Device__IP = ip, Device__ID = id });
                 }
@@ -1753,14 +1753,14 @@ namespace torbedex
         /// form1ref and server_started are set before listening starts, because every accept and
         /// read callback reads them through form1ref.
         /// </summary>
-        public void my()
+        public void start_server()
         {
             form1ref = this;
             server_started = true;
             AsynchronousSocketListener.StartListening();
         }
 
-        Thread tr, tr2;
+        Thread tcp_thread, gsm_test_thread;
 
         bool filter = false;
         /// <summary>
@@ -1789,16 +1789,16 @@ namespace torbedex
             strb.Clear();
             logged_values.Clear();
            string request_link = System.Configuration.ConfigurationManager.AppSettings["CloudUrl"];
-            DateTime d_1 , d_2 ;
-            d_1 = default(DateTime);
-            d_2 = default(DateTime);
+            DateTime to_date , from_date ;
+            to_date = default(DateTime);
+            from_date = default(DateTime);
 
             try
             {
                 // e_date is the end and s_date the start. The query below sends the start as fd
                 // and the end as td, covering 00:00:00 to 23:59:59.
-                d_1 = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
-                d_2 = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                to_date = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                from_date = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
 
             }
             catch (Exception)
@@ -1826,8 +1826,8 @@ namespace torbedex
             string username = gl_var.cloud_user;
             string password = gl_var.cloud_password;
             string serial = gl_var.device_serial;
-            string _d1 = d_2.ToString("yyyy.MM.dd");
-            string _d2 = d_1.ToString("yyyy.MM.dd");
+            string _d1 = from_date.ToString("yyyy.MM.dd");
+            string _d2 = to_date.ToString("yyyy.MM.dd");
             string _T1 = "00:00:00";
             string _T2 = "23:59:59";
             string rest = $"serial_num={serial}&fd={_d1}&td={_d2}&ft={_T1}&tt={_T2}";
@@ -1839,9 +1839,9 @@ namespace torbedex
 
             // The credentials are encoded as ASCII before Base64, so any non-ASCII character in
             // the name or password is sent as '?'.
-            byte[] byteArray_1 = Encoding.ASCII.GetBytes(username + ":" + password);
+            byte[] credentials_bytes = Encoding.ASCII.GetBytes(username + ":" + password);
 
-            var client = new HttpClient(handler) {DefaultRequestHeaders = {Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(byteArray_1))}
+            var client = new HttpClient(handler) {DefaultRequestHeaders = {Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(credentials_bytes))}
             };
             Task<HttpResponseMessage> response = client.GetAsync(request_link + rest);
             await response;
@@ -1970,14 +1970,14 @@ namespace torbedex
 
             strb.Clear();
             logged_values.Clear();
-            DateTime start_cal;
-            start_cal = default(DateTime);
-            DateTime end_cal;
-            end_cal = default(DateTime);
+            DateTime last_day;
+            last_day = default(DateTime);
+            DateTime current_day;
+            current_day = default(DateTime);
             try
             {
-                start_cal = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
-                end_cal = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                last_day = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                current_day = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -2004,7 +2004,7 @@ namespace torbedex
             {
                 if (read_mem_type == 1)
                 {
-                    end_cal = end_cal.AddDays(1);
+                    current_day = current_day.AddDays(1);
 
                     strb.Clear();
                 }
@@ -2098,24 +2098,24 @@ namespace torbedex
 
                                 // In a stored record, the last '*' field holds 12 digits in
                                 // yyMMddHHmmss order and is split into date and time text.
-                                string sdate339 = split2[nol].Substring(0, 2) + "/" + split2[nol].Substring(2, 2) + "/" + split2[nol].Substring(4, 2);
-                                string stime338 = split2[nol].Substring(6, 2) + ":" + split2[nol].Substring(8, 2) + ":" + split2[nol].Substring(10, 2);
-                                DateTime s_date_2;
-                                s_date_2 = default(DateTime);
-                                s_date_2 = System.DateTime.ParseExact(sdate339 + " 00:00:00", "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                string sdate = split2[nol].Substring(0, 2) + "/" + split2[nol].Substring(2, 2) + "/" + split2[nol].Substring(4, 2);
+                                string stime = split2[nol].Substring(6, 2) + ":" + split2[nol].Substring(8, 2) + ":" + split2[nol].Substring(10, 2);
+                                DateTime record_date;
+                                record_date = default(DateTime);
+                                record_date = System.DateTime.ParseExact(sdate + " 00:00:00", "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture);
                                 // The time 24:00:00 is stored as 00:00:00 of the next day, because
                                 // DateTime rejects hour 24.
-                                if (stime338 == "24:00:00")
-                                { s_date_2 = s_date_2.AddDays(1);
-                                    sdate339=s_date_2.ToString("yy'/'MM'/'dd");
-                                    stime338 = "00:00:00";
+                                if (stime == "24:00:00")
+                                { record_date = record_date.AddDays(1);
+                                    sdate=record_date.ToString("yy'/'MM'/'dd");
+                                    stime = "00:00:00";
                                 }
-                                s_date_2 = System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                record_date = System.DateTime.ParseExact(sdate + " " + stime, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture);
                                 
 
                                 // A record whose timestamp is already in the table is skipped as a
                                 // whole, so the first copy of a timestamp wins.
-                                table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + "#";
+                                table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate + " " + stime, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + "#";
                                 if (table1.DefaultView.Count == 0)
                                 {
                                     for (int k = 0; k < split2.Length - 1; k++)
@@ -2157,19 +2157,18 @@ namespace torbedex
                                         // (both included) are kept, compared by date only.
                                         if (filter)
                                         {
-                                            DateTime start_date1 = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture); // min
-                                            DateTime d1 = DateTime.ParseExact(sdate339, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);        // data value
+                                            DateTime start_date = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture); // min
+                                            DateTime d1 = DateTime.ParseExact(sdate, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);        // data value
 
                                             DateTime end_date = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);   //max
-                                            DateTime d2 = DateTime.ParseExact(sdate339, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
-                                            if (start_date1 <= d1 && end_date >= d2)
+                                            if (start_date <= d1 && end_date >= d1)
                                             {
-                                                table1.Rows.Add(disc_t, value_t, stat_t, DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture), sdate339, stime338);
+                                                table1.Rows.Add(disc_t, value_t, stat_t, DateTime.ParseExact(sdate + " " + stime, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture), sdate, stime);
                                             }
                                         }
                                         else
                                         {
-                                            table1.Rows.Add(disc_t, value_t, stat_t, s_date_2, sdate339, stime338);
+                                            table1.Rows.Add(disc_t, value_t, stat_t, record_date, sdate, stime);
                                         }
                                         
                                     }
@@ -2220,7 +2219,7 @@ namespace torbedex
                 }
             }
 
-            while (end_cal <= start_cal);
+            while (current_day <= last_day);
             Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
             delegate ()
             {
@@ -2265,14 +2264,14 @@ namespace torbedex
 
             strb.Clear();
             logged_values.Clear();
-            DateTime start_cal;
-            start_cal = default(DateTime);
-            DateTime end_cal;
-            end_cal = default(DateTime);
+            DateTime last_day;
+            last_day = default(DateTime);
+            DateTime current_day;
+            current_day = default(DateTime);
             try
             {
-                start_cal = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
-                end_cal = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                last_day = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                current_day = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -2299,7 +2298,7 @@ namespace torbedex
             {
                 if (read_mem_type == 1)
                 {
-                    end_cal = end_cal.AddDays(1);
+                    current_day = current_day.AddDays(1);
 
                     strb.Clear();
                 }
@@ -2391,18 +2390,18 @@ namespace torbedex
 
                                 int nol = split2.Length - 1;
 
-                                string sdate339 = split2[nol].Substring(0, 2) + "/" + split2[nol].Substring(2, 2) + "/" + split2[nol].Substring(4, 2);
-                                string stime338 = split2[nol].Substring(6, 2) + ":" + split2[nol].Substring(8, 2) + ":" + split2[nol].Substring(10, 2);
-                                DateTime s_date_2;
-                                s_date_2 = default(DateTime);
-                                s_date_2 = System.DateTime.ParseExact(sdate339 + " 00:00:00", "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture);
-                                if (stime338 == "24:00:00")
+                                string sdate = split2[nol].Substring(0, 2) + "/" + split2[nol].Substring(2, 2) + "/" + split2[nol].Substring(4, 2);
+                                string stime = split2[nol].Substring(6, 2) + ":" + split2[nol].Substring(8, 2) + ":" + split2[nol].Substring(10, 2);
+                                DateTime record_date;
+                                record_date = default(DateTime);
+                                record_date = System.DateTime.ParseExact(sdate + " 00:00:00", "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                if (stime == "24:00:00")
                                 {
-                                    s_date_2 = s_date_2.AddDays(1);
-                                    sdate339 = s_date_2.ToString("yy'/'MM'/'dd");
-                                    stime338 = "00:00:00";
+                                    record_date = record_date.AddDays(1);
+                                    sdate = record_date.ToString("yy'/'MM'/'dd");
+                                    stime = "00:00:00";
                                 }
-                                  table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + "#";
+                                  table1.DefaultView.RowFilter = "Date =#" + System.DateTime.ParseExact(sdate + " " + stime, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture) + "#";
                                 if (table1.DefaultView.Count == 0)
                                 {
                                     for (int k = 0; k < split2.Length - 1; k++)
@@ -2435,20 +2434,19 @@ namespace torbedex
                                         disc_t = logger_par.sensor_dis[disc_index];
                                         if (filter)
                                         {
-                                            DateTime start_date1 = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture); // min
-                                            DateTime d1 = DateTime.ParseExact(sdate339, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);        // data value
+                                            DateTime start_date = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture); // min
+                                            DateTime d1 = DateTime.ParseExact(sdate, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);        // data value
 
                                             DateTime end_date = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);   //max
-                                            DateTime d2 = DateTime.ParseExact(sdate339, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
-                                            if (start_date1 <= d1 && end_date >= d2)
+                                            if (start_date <= d1 && end_date >= d1)
                                             {
-                                                table1.Rows.Add(disc_t, value_t, stat_t, DateTime.ParseExact(sdate339 + " " + stime338, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture), sdate339, stime338);
+                                                table1.Rows.Add(disc_t, value_t, stat_t, DateTime.ParseExact(sdate + " " + stime, "yy'/'MM'/'dd HH:mm:ss", CultureInfo.InvariantCulture), sdate, stime);
 
                                             }
                                         }
                                         else
                                         {
-                                            table1.Rows.Add(disc_t, value_t, stat_t, s_date_2, sdate339, stime338);
+                                            table1.Rows.Add(disc_t, value_t, stat_t, record_date, sdate, stime);
                                         }
 
                                     }
@@ -2495,7 +2493,7 @@ namespace torbedex
                 }
             }
 
-            while (end_cal <= start_cal);
+            while (current_day <= last_day);
             Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
             delegate ()
             {
@@ -2772,8 +2770,8 @@ namespace torbedex
                             string[] split2 = split1[i].Split("*".ToCharArray());
                             int nol = split2.Length - 1;
 
-                            string sdate339 = split2[nol].Substring(0, 2) + "/" + split2[nol].Substring(2, 2) + "/" + split2[nol].Substring(4, 2);
-                            string stime338 = split2[nol].Substring(6, 2) + ":" + split2[nol].Substring(8, 2) + ":" + split2[nol].Substring(10, 2);
+                            string sdate = split2[nol].Substring(0, 2) + "/" + split2[nol].Substring(2, 2) + "/" + split2[nol].Substring(4, 2);
+                            string stime = split2[nol].Substring(6, 2) + ":" + split2[nol].Substring(8, 2) + ":" + split2[nol].Substring(10, 2);
 
                             for (int k = 0; k < split2.Length - 1; k++)
                             {
@@ -2796,11 +2794,11 @@ namespace torbedex
                                 }
 
                                 disc_t = logger_par.sensor_dis[disc_index];
-                                usb_real_values.Add(new Fill_Logg_Grid() { Probe = disc_t, Value = value_t, Status = stat_t, Date = sdate339, Time = stime338 });
+                                usb_real_values.Add(new Fill_Logg_Grid() { Probe = disc_t, Value = value_t, Status = stat_t, Date = sdate, Time = stime });
 
                                 if (allow_record_4_live)
                                 {
-                                    live_chart_data.Add(new Measurement { id = k, Sensor_ID = disc_t, DateTime = DateTime.ParseExact(sdate339 + " " + stime338, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture), Value = Convert.ToDouble(value_t) });
+                                    live_chart_data.Add(new Measurement { id = k, Sensor_ID = disc_t, DateTime = DateTime.ParseExact(sdate + " " + stime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture), Value = Convert.ToDouble(value_t) });
                                 }
                             }
 
@@ -2902,8 +2900,8 @@ namespace torbedex
                                 string[] split1 = readData.Substring(start_index, end_index - start_index).Split(";".ToCharArray());
                                 int nol = split1.Length - 2;
 
-                                string sdate339 = split1[nol].Substring(0, 2) + "/" + split1[nol].Substring(2, 2) + "/" + split1[nol].Substring(4, 2);
-                                string stime338 = split1[nol].Substring(6, 2) + ":" + split1[nol].Substring(8, 2) + ":" + split1[nol].Substring(10, 2);
+                                string sdate = split1[nol].Substring(0, 2) + "/" + split1[nol].Substring(2, 2) + "/" + split1[nol].Substring(4, 2);
+                                string stime = split1[nol].Substring(6, 2) + ":" + split1[nol].Substring(8, 2) + ":" + split1[nol].Substring(10, 2);
 
 
                                 for (int k = 0; k < split1.Length - 1; k++)
@@ -2929,16 +2927,16 @@ namespace torbedex
                                         }
                                         stat_t = split2[1];
 
-                                        usb_real_values.Add(new Fill_Logg_Grid() { Probe = disc_t, Value = value_t, Status = stat_t, Date = sdate339, Time = stime338 });
+                                        usb_real_values.Add(new Fill_Logg_Grid() { Probe = disc_t, Value = value_t, Status = stat_t, Date = sdate, Time = stime });
 
                                         if (allow_record_4_live)
                                         {
-                                            live_chart_data.Add(new Measurement { id = k, Sensor_ID = disc_t, DateTime = DateTime.ParseExact(sdate339 + " " + stime338, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture), Value = Convert.ToDouble(value_t) });
+                                            live_chart_data.Add(new Measurement { id = k, Sensor_ID = disc_t, DateTime = DateTime.ParseExact(sdate + " " + stime, "yy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture), Value = Convert.ToDouble(value_t) });
                                         }
 
                                     }
 
-                                    catch (Exception ex9) { System.Windows.MessageBox.Show(ex9.ToString()); }
+                                    catch (Exception ex) { System.Windows.MessageBox.Show(ex.ToString()); }
                                 }
                                 my_flag = 1;
                             }
@@ -2947,9 +2945,9 @@ namespace torbedex
 
                     }
                 }
-                catch (Exception ex11) { System.Windows.MessageBox.Show(ex11.ToString()); }
+                catch (Exception ex) { System.Windows.MessageBox.Show(ex.ToString()); }
             }
-            catch (Exception ex10) { System.Windows.MessageBox.Show( ex10.Message); }
+            catch (Exception ex) { System.Windows.MessageBox.Show( ex.Message); }
         }
         void wifi_Data_Read_client()
         {
@@ -3330,10 +3328,10 @@ namespace torbedex
                     ip_adr = pc_ip.Text;
 
                     btn_real_value.Content = "Stop";
-                    tr = new Thread(my);
-                    tr.IsBackground = true;
+                    tcp_thread = new Thread(start_server);
+                    tcp_thread.IsBackground = true;
                     start_data = true;
-                    tr.Start();
+                    tcp_thread.Start();
                 }
                 else
                 {
@@ -3345,12 +3343,12 @@ namespace torbedex
                         ip_adr = pc_ip.Text;
 
                         btn_real_value.Content = "Stop";
-                        tr = new Thread(wifi_Data_Read_client);
-                        tr.IsBackground = true;
+                        tcp_thread = new Thread(wifi_Data_Read_client);
+                        tcp_thread.IsBackground = true;
                         // start_data must be true before the thread starts, otherwise the client
                         // loop sees false and ends at once.
                         start_data = true;
-                        tr.Start();
+                        tcp_thread.Start();
                     }
                 }
             }
@@ -3487,18 +3485,18 @@ namespace torbedex
                 }
 
 
-            DateTime start_cal;
-            start_cal = default(DateTime);
-            DateTime end_cal;
-            end_cal = default(DateTime);
+            DateTime last_day;
+            last_day = default(DateTime);
+            DateTime current_day;
+            current_day = default(DateTime);
 
             s_date = dpk1.SelectedDate.Value.Date.ToString("yy/MM/dd");
             e_date = dpk2.SelectedDate.Value.Date.ToString("yy/MM/dd");
 
             try
             {
-                start_cal = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
-                end_cal = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                last_day = DateTime.ParseExact(e_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
+                current_day = DateTime.ParseExact(s_date, "yy'/'MM'/'dd", CultureInfo.InvariantCulture);
             }
             catch (Exception)
             {
@@ -3523,7 +3521,7 @@ namespace torbedex
             }
             do
             {
-                end_cal = end_cal.AddDays(1);
+                current_day = current_day.AddDays(1);
                 Thread.Sleep(300);
                 readData = "";
                 if (!readData.Contains("aepack"))
@@ -3545,7 +3543,7 @@ namespace torbedex
                     return;
                 }
             }
-            while (end_cal <= start_cal);
+            while (current_day <= last_day);
             System.Windows.MessageBox.Show("SD Memory Erase Done", "Memory  Delete", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
             Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
             delegate ()
@@ -3580,7 +3578,7 @@ namespace torbedex
         /// <summary>
         /// Writes logged_values as separator-delimited text. Fields are neither quoted nor escaped.
         /// </summary>
-        private void ToCSV(string filename, string seprator)
+        private void ToCSV(string filename, string separator)
         {
             DataTable table1 = new DataTable();
             table1.Columns.Add("Probe");
@@ -3595,47 +3593,40 @@ namespace torbedex
             {
                 table1.Rows.Add(t.Probe,   t.Value, t.Status, t.Date, t.Time);
             }
-            StringBuilder sb1 = new StringBuilder();
+            StringBuilder text = new StringBuilder();
 
-
-            int nof = 0;
-
-            for (int a = 0; a < table1.Columns.Count; a++)
-            {
-                nof++;
-            }
 
             for (int i = 0; i < table1.Rows.Count; i++)
             {
 
 
-                var sb123 = new StringBuilder();
-                for (int j = 0; j < nof; j++)
+                var line = new StringBuilder();
+                for (int j = 0; j < table1.Columns.Count; j++)
                 {
 
-                    sb123.Append(Convert.ToString(table1.Rows[i].ItemArray.GetValue(j)));
+                    line.Append(Convert.ToString(table1.Rows[i].ItemArray.GetValue(j)));
                     // A separator follows every field, including the last, so each line ends with
                     // one: "Probe,Value,Status,Date,Time,".
-                    sb123.Append(seprator);
+                    line.Append(separator);
                 }
-                sb1.Append(sb123);
-                sb1.Append("\r\n");
+                text.Append(line);
+                text.Append("\r\n");
             }
 
 
             // The text is encoded with code page 1256, not UTF-8. Characters that code page lacks
             // are not written as themselves.
-            var utf8WithBom1 = Encoding.GetEncoding(1256);
-            var content1 = utf8WithBom1.GetBytes(sb1.ToString());
-            using (var FS1 = new FileStream(filename, FileMode.Create))
-            using (var BW1 = new BinaryWriter(FS1, utf8WithBom1))
+            var encoding = Encoding.GetEncoding(1256);
+            var content = encoding.GetBytes(text.ToString());
+            using (var fs = new FileStream(filename, FileMode.Create))
+            using (var writer = new BinaryWriter(fs, encoding))
             {
                 // The writer's encoding does not affect Write(byte[]). The encoded bytes go to the
                 // file as they are, without a byte-order mark.
-                BW1.Write(content1, 0, content1.Length);
-                BW1.Flush();
-                BW1.Close();
-                FS1.Close();
+                writer.Write(content, 0, content.Length);
+                writer.Flush();
+                writer.Close();
+                fs.Close();
             }
         }
 
@@ -4697,9 +4688,9 @@ namespace torbedex
 
         private void Test_GSM_Clk(object sender, RoutedEventArgs e)
         {
-            tr2 = new Thread(test_connection_gsm);
+            gsm_test_thread = new Thread(test_connection_gsm);
             
-            tr2.Start();
+            gsm_test_thread.Start();
         }
 
         /// <summary>
@@ -4860,7 +4851,7 @@ namespace torbedex
                         // the date filter below compares against those raw values.
                         DateTime date =
                             DateTimeOffset
-                                .FromUnixTimeSeconds((long)record.Timestamp)
+                                .FromUnixTimeSeconds(record.Timestamp)
                                 .UtcDateTime;
 
                         if (startFilter.HasValue
@@ -5314,10 +5305,8 @@ namespace torbedex
         /// </summary>
         void SetTimezoneFromUtcOffset(short utcOffsetMinutes)
         {
-            short value = utcOffsetMinutes;
-
             char sign = utcOffsetMinutes >= 0 ? '+' : '-';
-            int absMinutes = Math.Abs((int)value);
+            int absMinutes = Math.Abs((int)utcOffsetMinutes);
 
             int hours = absMinutes / 60;
             int minutes = absMinutes % 60;
@@ -5591,9 +5580,9 @@ namespace torbedex
             }
 
             /// <summary>
-            /// Runs on the thread started by my() and blocks there. pc_ip must contain a literal
-            /// IPv4 address (IPAddress.Parse accepts no host name), and errors are shown in a
-            /// message box.
+            /// Runs on the thread started by start_server() and blocks there. pc_ip must contain a
+            /// literal IPv4 address (IPAddress.Parse accepts no host name), and errors are shown in
+            /// a message box.
             /// </summary>
             public static void StartListening()
             {
