@@ -197,8 +197,8 @@ namespace torbedex
             realtimeController.SampleReceived += RealtimeController_SampleReceived;
             real_value_table.ItemsSource = realtimeController.Rows;
             DateTime current_date = DateTime.Now;
-            dpk1.Text = current_date.ToShortDateString();
-            dpk2.Text = current_date.ToShortDateString();
+            dpk_start.Text = current_date.ToShortDateString();
+            dpk_end.Text = current_date.ToShortDateString();
 
             // A PC without an IPv4 address only leaves the IP box empty instead of stopping the
             // window from opening.
@@ -1134,7 +1134,7 @@ namespace torbedex
                 setting_str.Append(logger_par.ref_time);
                 setting_str.Append("*");
                 temp_time = double.Parse(tb_logg_time.Text);
-                temp_time = temp_time * (Math.Pow(60, cb_time_unit2.SelectedIndex));
+                temp_time = temp_time * (Math.Pow(60, cb_logg_time_unit.SelectedIndex));
                 if (temp_time < Convert.ToUInt32(logger_par.ref_time))
                 {
                     System.Windows.MessageBox.Show("Minimum Value For 'Data Logging Time' Must Be an integer multiple  of the 'Device Measuring Time'", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
@@ -1257,7 +1257,7 @@ namespace torbedex
                         // measuring time, a logging count of 6 and a send interval of 10 minutes:
                         // 600 / 10 = 60, and 60 / 6 = 10 records.
                         double temp_send = double.Parse(tb_rec_send.Text);
-                        temp_send = temp_send * (Math.Pow(60, cm_gsm_time_uint.SelectedIndex));
+                        temp_send = temp_send * (Math.Pow(60, cm_gsm_time_unit.SelectedIndex));
                         if (temp_send < 2*Convert.ToUInt32(logger_par.ref_time))
                         {
                             System.Windows.MessageBox.Show("Minimum Value For 'Send Interval Time' Must Be Twice the 'Device Measuring Time' in General Setting ", "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
@@ -1359,7 +1359,7 @@ namespace torbedex
                 uint loggingPeriodMs =
                     ReadTimeFromUiMs(
                         tb_logg_time,
-                        cb_time_unit2,
+                        cb_logg_time_unit,
                         "Data Logging Time");
 
                 // Example: measuring 2 s and logging 5 s is refused, because 5000 % 2000 = 1000.
@@ -1481,7 +1481,7 @@ namespace torbedex
                 SetTimeValueToUi(
                     reloaded.LoggingPeriodMs,
                     tb_logg_time,
-                    cb_time_unit2);
+                    cb_logg_time_unit);
 
                 LoadParametersToGrid(reloaded);
 
@@ -1765,7 +1765,7 @@ namespace torbedex
         bool filter = false;
         /// <summary>
         /// Fetches a day range of cloud records with Basic authentication. s_date and e_date are
-        /// filled only when Filter By Date is checked, which Button_Click_2 requires for the cloud.
+        /// filled only when Filter By Date is checked, which download_data requires for the cloud.
         /// </summary>
         public async Task<IList<DeviceGroups>> cloud_Data_Read()
         {
@@ -2516,7 +2516,7 @@ namespace torbedex
         /// Cloud memory (index 2) needs the date filter and stored credentials. Device memories
         /// need an open connection and use the binary log download.
         /// </summary>
-        private async void Button_Click_2(object sender, RoutedEventArgs e)
+        private async void download_data(object sender, RoutedEventArgs e)
         {
             if (real_value_read)
             {
@@ -2614,7 +2614,7 @@ namespace torbedex
             }
         }
 
-        private void Button_DragLeave_1(object sender, System.Windows.DragEventArgs e)
+        private void btn_real_value_DragLeave(object sender, System.Windows.DragEventArgs e)
         {
 
         }
@@ -2623,13 +2623,13 @@ namespace torbedex
         /// The dates are copied only when the box becomes checked. Dates picked afterwards take
         /// effect only after the box is checked again.
         /// </summary>
-        private void CheckBox_Checked_1(object sender, RoutedEventArgs e)
+        private void d_filter_Checked(object sender, RoutedEventArgs e)
         {
             if (d_filter.IsChecked == true)
             {
                 filter = true;
-                s_date = dpk1.SelectedDate.Value.Date.ToString("yy/MM/dd");
-                e_date = dpk2.SelectedDate.Value.Date.ToString("yy/MM/dd");
+                s_date = dpk_start.SelectedDate.Value.Date.ToString("yy/MM/dd");
+                e_date = dpk_end.SelectedDate.Value.Date.ToString("yy/MM/dd");
             }
             else
             {
@@ -2710,7 +2710,7 @@ namespace torbedex
             }
         }
 
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void show_chart(object sender, RoutedEventArgs e)
         {
             show_charts(false);
         }
@@ -3353,7 +3353,7 @@ namespace torbedex
                 }
             }
         }
-        private async void Window_Closing_1(object sender, System.ComponentModel.CancelEventArgs e)
+        private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             try
             {
@@ -3490,8 +3490,8 @@ namespace torbedex
             DateTime current_day;
             current_day = default(DateTime);
 
-            s_date = dpk1.SelectedDate.Value.Date.ToString("yy/MM/dd");
-            e_date = dpk2.SelectedDate.Value.Date.ToString("yy/MM/dd");
+            s_date = dpk_start.SelectedDate.Value.Date.ToString("yy/MM/dd");
+            e_date = dpk_end.SelectedDate.Value.Date.ToString("yy/MM/dd");
 
             try
             {
@@ -3558,7 +3558,7 @@ namespace torbedex
             }));
         }
 
-        private void Export2excel(object sender, RoutedEventArgs e)
+        private void export_csv(object sender, RoutedEventArgs e)
         {
             var dialog = new  Microsoft.Win32.SaveFileDialog();
             dialog.Filter = "CSV Documents (*.csv)|*.csv";
@@ -3630,7 +3630,7 @@ namespace torbedex
             }
         }
 
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void show_mixed_chart(object sender, RoutedEventArgs e)
         {
             show_charts(true);
         }
@@ -3648,7 +3648,7 @@ namespace torbedex
         /// Opens the live chart for the running USB or TCP source. Only one live chart at a time: a
         /// second click while it is open does nothing.
         /// </summary>
-        private void liive_chart(object sender, RoutedEventArgs e)
+        private void live_chart(object sender, RoutedEventArgs e)
         {
             bool usb_running = realtimeController != null &&
                                realtimeController.IsRunning;
@@ -3836,7 +3836,7 @@ namespace torbedex
                         return null;
                     }
                     double temp_send = double.Parse(tb_wifi_send.Text);
-                    temp_send = temp_send * (Math.Pow(60, cm_wifi_time_uint.SelectedIndex));
+                    temp_send = temp_send * (Math.Pow(60, cm_wifi_time_unit.SelectedIndex));
                     // In Cloud mode (index 2) the send interval must be at least one logging
                     // period, that is the logging count times the measuring time. For example,
                     // with a count of 6 and 10 s that is 60 s.
@@ -4302,7 +4302,7 @@ namespace torbedex
             // checked makes a too-large product throw OverflowException instead of wrapping.
             // 1,193,046 hours still fits a uint, but 1,193,047 hours (4,294,969,200 s) does not.
             // The exception text is shown by wifi_setting.
-            switch (cm_wifi_time_uint.SelectedIndex)
+            switch (cm_wifi_time_unit.SelectedIndex)
             {
                 case 0: // Seconds
                     settings.SendIntervalSeconds = sendInterval;
@@ -4509,7 +4509,7 @@ namespace torbedex
             }
         }
 
-        private void CheckBox_Checked_2(object sender, RoutedEventArgs e)
+        private void cb_keep_alive_Checked(object sender, RoutedEventArgs e)
         {
         }
 
@@ -4582,7 +4582,7 @@ namespace torbedex
                 Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
                 delegate ()
                 {
-                    save2.Visibility = Visibility.Hidden;
+                    save_gsm.Visibility = Visibility.Hidden;
                 }));
 
             StringBuilder strb = new StringBuilder();
@@ -4678,7 +4678,7 @@ namespace torbedex
             Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(
             delegate ()
             {
-                save2.Visibility = Visibility.Visible;
+                save_gsm.Visibility = Visibility.Visible;
             }));
         }
 
@@ -4738,7 +4738,7 @@ namespace torbedex
 
             if (d_filter.IsChecked == true)
             {
-                if (!dpk1.SelectedDate.HasValue || !dpk2.SelectedDate.HasValue)
+                if (!dpk_start.SelectedDate.HasValue || !dpk_end.SelectedDate.HasValue)
                 {
                     throw new InvalidOperationException(
                         "Please select valid dates.");
@@ -4747,8 +4747,8 @@ namespace torbedex
                 // The filter covers whole days. The end bound is the day after the second picker
                 // and is exclusive, so choosing the same day in both pickers keeps records from
                 // 00:00:00 to 23:59:59 of that day.
-                startFilter = dpk1.SelectedDate.Value.Date;
-                endFilter = dpk2.SelectedDate.Value.Date.AddDays(1);
+                startFilter = dpk_start.SelectedDate.Value.Date;
+                endFilter = dpk_end.SelectedDate.Value.Date.AddDays(1);
 
                 // Start equal to end passes this check, because end was already moved one day
                 // forward. Only a start day later than the end day is refused.
@@ -4926,8 +4926,8 @@ namespace torbedex
             if (d_filter.IsChecked == true)
             {
                 filter = true;
-                s_date = dpk1.SelectedDate.Value.Date.ToString("yy/MM/dd");
-                e_date = dpk2.SelectedDate.Value.Date.ToString("yy/MM/dd");
+                s_date = dpk_start.SelectedDate.Value.Date.ToString("yy/MM/dd");
+                e_date = dpk_end.SelectedDate.Value.Date.ToString("yy/MM/dd");
 
 
             }
@@ -5165,7 +5165,7 @@ namespace torbedex
                 wifi_password == null ||
                 cb_wifi_encryp == null ||
                 tb_wifi_send == null ||
-                cm_wifi_time_uint == null ||
+                cm_wifi_time_unit == null ||
                 tb_wifi_did == null ||
                 tb_static_ip == null ||
                 tb_subnet == null ||
@@ -5239,7 +5239,7 @@ namespace torbedex
             tb_wifi_send.IsEnabled =
                 true;
 
-            cm_wifi_time_uint.IsEnabled =
+            cm_wifi_time_unit.IsEnabled =
                 true;
 
             tb_wifi_did.IsEnabled =
@@ -5391,7 +5391,7 @@ namespace torbedex
             SetTimeValueToUi(
                 settings.LoggingPeriodMs,
                 tb_logg_time,
-                cb_time_unit2);
+                cb_logg_time_unit);
 
             LoadParametersToGrid(settings);
         }
@@ -5479,17 +5479,17 @@ namespace torbedex
             if (seconds > 0 && seconds % 3600 == 0)
             {
                 tb_wifi_send.Text = (seconds / 3600).ToString();
-                cm_wifi_time_uint.SelectedIndex = 2;
+                cm_wifi_time_unit.SelectedIndex = 2;
             }
             else if (seconds > 0 && seconds % 60 == 0)
             {
                 tb_wifi_send.Text = (seconds / 60).ToString();
-                cm_wifi_time_uint.SelectedIndex = 1;
+                cm_wifi_time_unit.SelectedIndex = 1;
             }
             else
             {
                 tb_wifi_send.Text = seconds.ToString();
-                cm_wifi_time_uint.SelectedIndex = 0;
+                cm_wifi_time_unit.SelectedIndex = 0;
             }
 
             wifi_ssid.Text = settings.Ssid ?? string.Empty;

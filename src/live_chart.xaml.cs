@@ -326,7 +326,7 @@ namespace torbedex
         }
 
 
-        private void Window_Closing_1(object sender, CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             // Stopping and unhooking the timer keeps a closed window from draining the shared
             // buffer. live_chart_enable tells the main window that the chart is gone.
