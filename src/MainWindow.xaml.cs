@@ -5628,7 +5628,7 @@ namespace torbedex
                 }
                 catch (Exception ex)
                 {
-                    System.Windows.MessageBox.Show(ex.Message.ToString());
+                    System.Windows.MessageBox.Show(ex.Message);
                 }
             }
 

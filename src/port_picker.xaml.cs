@@ -42,7 +42,7 @@ namespace torbedex
                 System.Windows.MessageBox.Show("لطفا  شماره پورت را انتخاب نمایید", "خطا", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
             }
-            gl_var.port = cboCOM.Text.ToString();
+            gl_var.port = cboCOM.Text;
             Close();
         }        
         

@@ -128,7 +128,7 @@ namespace torbedex.Protocol
             batch.ParameterCount = parameterCount;
             batch.StartIndex = startIndex;
             batch.TotalRecords = totalRecords;
-            batch.Records = new List<DeviceLogRecord>((int)recordCount);
+            batch.Records = new List<DeviceLogRecord>(recordCount);
 
             for (int recordIndex = 0; recordIndex < recordCount; recordIndex++)
             {
@@ -150,7 +150,7 @@ namespace torbedex.Protocol
 
                 DeviceLogRecord record = new DeviceLogRecord();
                 record.Timestamp = timestamp;
-                record.Parameters = new List<DeviceLogParameterValue>((int)parameterCount);
+                record.Parameters = new List<DeviceLogParameterValue>(parameterCount);
 
                 for (int i = 0; i < parameterCount; i++)
                 {

@@ -51,7 +51,7 @@ namespace torbedex.Protocol
         private const byte TlvRemoteHost = 0x0D;
         private const byte TlvRemotePort = 0x0E;
         private const byte TlvStorageSync = 0x0F;
-        private const byte IotTlvUtcOffsetMinutes = 0x10;
+        private const byte TlvUtcOffsetMinutes = 0x10;
         private const byte TlvWifiPassword = 0x20;
 
         /// <summary>
@@ -75,7 +75,7 @@ namespace torbedex.Protocol
             PutU8(payload, TlvKeepAlive, settings.KeepAlive ? (byte)1 : (byte)0);
             PutU8(payload, TlvStorageSync, settings.KeepSynced ? (byte)1 : (byte)0);
             PutU32(payload, TlvSendInterval, settings.SendIntervalSeconds);
-            PutI16(payload, IotTlvUtcOffsetMinutes, settings.UtcOffsetMinutes);
+            PutI16(payload, TlvUtcOffsetMinutes, settings.UtcOffsetMinutes);
             PutString(payload, TlvSsid, settings.Ssid, 32);
             PutIpv4(payload, TlvStaticIp, settings.StaticIp);
             PutIpv4(payload, TlvSubnet, settings.Subnet);
@@ -163,7 +163,7 @@ namespace torbedex.Protocol
                         result.SendIntervalSeconds = ReadU32(payload, position);
                         break;
                     // The unchecked cast restores the sign, so E4 FD reads back as -540.
-                    case IotTlvUtcOffsetMinutes:
+                    case TlvUtcOffsetMinutes:
                     {
                         RequireLength(length, 2);
 
